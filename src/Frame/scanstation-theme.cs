@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Text.Json.Nodes;
@@ -6,6 +7,37 @@ using System.Windows;
 using System.Windows.Interop;
 
 namespace ScanStation.Frame;
+
+/// <summary>One theme colour, as the page writes it ("#RRGGBB"). Each consumer takes its own form of
+/// the same value, so WPF, the DWM title bar and the engine agree on it.</summary>
+public readonly record struct Rgb(byte R, byte G, byte B)
+{
+    /// <summary>Null for anything but "#RRGGBB": a half-read colour is no colour.</summary>
+    public static Rgb? From(JsonNode? node) =>
+        node is JsonValue v && v.TryGetValue(out string? s) && s.Length == 7 && s[0] == '#'
+        && uint.TryParse(s.AsSpan(1), NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture, out var n)
+            ? new Rgb((byte)(n >> 16), (byte)(n >> 8), (byte)n)
+            : null;
+
+    public JsonNode ToJson() => JsonValue.Create($"#{R:X2}{G:X2}{B:X2}");
+
+    /// <summary>WCAG relative luminance, 0 (black) to 1 (white).</summary>
+    public double Luminance => 0.2126 * Linear(R) + 0.7152 * Linear(G) + 0.0722 * Linear(B);
+
+    static double Linear(byte channel)
+    {
+        double c = channel / 255.0;
+        return c <= 0.04045 ? c / 12.92 : Math.Pow((c + 0.055) / 1.055, 2.4);
+    }
+
+    /// <summary>The Win32 COLORREF (0x00BBGGRR) that DwmSetWindowAttribute takes.</summary>
+    public int ColorRef => R | G << 8 | B << 16;
+
+    public System.Windows.Media.Color Media => System.Windows.Media.Color.FromRgb(R, G, B);
+
+    /// <summary>For WebView2's DefaultBackgroundColor.</summary>
+    public System.Drawing.Color Drawing => System.Drawing.Color.FromArgb(R, G, B);
+}
 
 /// <summary>The console's look, read from one theme file. <see cref="Default"/> is used until a
 /// theme file exists. WPF brushes and the web chrome re-skin from the same record, so they cannot

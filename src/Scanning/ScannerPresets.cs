@@ -49,7 +49,7 @@ public static class ScannerPresets
     /// <summary>Device name matching: case-insensitive, separators stripped, every word of the
     /// preset's Model present (so "Canon P-208II" still resolves to P-208II).</summary>
     /// <returns>null when no preset applies.</returns>
-    public static (ScannerPreset Preset, bool Known)? Resolve(ScanDevice device, bool? hasFeeder)
+    public static (ScannerPreset Preset, bool Tested)? Resolve(ScanDevice device, bool? hasFeeder)
     {
         var known = For(device.Name);
         if (known is not null) return (known, true);
