@@ -89,11 +89,7 @@ public class ScanningTests
 
     static async IAsyncEnumerable<byte[]> Failing(Exception failure)
     {
-        await Task.Yield();
-        throw failure;
-#pragma warning disable CS0162 // the yield only makes this an iterator
-        yield break;
-#pragma warning restore CS0162
+        yield return await Task.FromException<byte[]>(failure);
     }
 
     [Fact]
