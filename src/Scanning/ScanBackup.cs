@@ -3,8 +3,8 @@ using System.IO;
 namespace ScanStation.Scanning;
 
 /// <summary>
-/// A copy of every page on this machine, one folder a run, so that a batch survives a page that
-/// lost it. A failed write never stops the scan: the page still goes to the page.
+/// A copy of every scanned page on this machine, one folder a run, so that a batch outlives a web
+/// page that lost it. A failed write never stops the scan: the page is still sent.
 /// </summary>
 public sealed class ScanBackup(string folder)
 {
