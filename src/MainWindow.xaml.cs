@@ -328,16 +328,15 @@ public partial class MainWindow : Window
             {
                 case "listScanners":
                 {
-                    int id = request.Id;
                     // The await resumes on the UI thread, so Post below runs on the dispatcher.
                     var scanners = await _scanner.ListAsync();
-                    Post(BridgeProtocol.Reply(id, scanners));
+                    Post(BridgeProtocol.Reply(request.Id, scanners));
                     break;
                 }
                 case "start":
                 {
-                    var (folder, driver) = BridgeProtocol.StartParams(request.Params);
-                    bool started = _scanner.Start(folder, driver, out string? message);
+                    var (scannerId, discipline) = BridgeProtocol.StartParams(request.Params);
+                    bool started = _scanner.Start(scannerId, discipline, out string? message);
                     // A refused start becomes an error that carries the scanner's message, or a
                     // general one when the scanner gives none.
                     Post(started
@@ -371,10 +370,10 @@ public partial class MainWindow : Window
     /// </summary>
     bool TryTheme(string json)
     {
-        System.Text.Json.Nodes.JsonNode? root;
+        JsonNode? root;
         // Text that is not JSON is not a theme and is left to the later parsers.
-        try { root = System.Text.Json.Nodes.JsonNode.Parse(json); } catch (System.Text.Json.JsonException) { return false; }
-        if (root is not System.Text.Json.Nodes.JsonObject obj || !obj.ContainsKey("theme")) return false;
+        try { root = JsonNode.Parse(json); } catch (JsonException) { return false; }
+        if (root is not JsonObject obj || !obj.ContainsKey("theme")) return false;
 
         // A theme value that From cannot read is still treated as a theme message: true is
         // returned and nothing changes.
@@ -423,7 +422,7 @@ public partial class MainWindow : Window
         // again, so it is decoded once to a string below.
         string page = await core.ExecuteScriptAsync(
             "JSON.stringify({ origin: location.origin, bridge: typeof window.marksmanScanStation, version: window.marksmanScanStation ? window.marksmanScanStation.version : null, frozen: window.marksmanScanStation ? Object.isFrozen(window.marksmanScanStation) : null })");
-        _smokeShape = System.Text.Json.JsonSerializer.Deserialize<string>(page);
+        _smokeShape = JsonSerializer.Deserialize<string>(page);
 
         // The result or error returns as a smoke message through OnWebMessageReceived, which
         // passes it to TrySmokeReply to end the run.
